@@ -82,7 +82,8 @@ namespace Launcher
                     {
                         label = "ZENRINOR",
                         url = "https://vk.com"
-                    }
+                    },
+                    new DiscordRpc.Button()
                 }
             };
 
