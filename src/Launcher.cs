@@ -133,6 +133,12 @@ namespace Launcher
                 if (File.Exists(rustClientPath))
                 {
                     rustProcess = Process.Start(rustClientPath);
+                    rustProcess.EnableRaisingEvents = true;
+                    rustProcess.Exited += (s, args) => Dispatcher.InvokeAsync(() =>
+                    {
+                        isGameRunning = false;
+                        UpdateStartButtonText();
+                    });
                     isGameRunning = true;
                     UpdateStartButtonText();
                     UpdatePresence("Играет в Rust", "Присоединяйтесь к игре!");
