@@ -61,6 +61,10 @@ namespace Launcher
         private bool IsProcessRunning(string processName)
         {
             var processes = Process.GetProcessesByName(processName);
+            foreach (var process in processes)
+            {
+                process.Dispose();
+            }
             return processes.Length > 0;
         }
 
