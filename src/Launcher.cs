@@ -349,26 +349,38 @@ namespace Launcher
         [StructLayout(LayoutKind.Sequential)]
         public struct Button
         {
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string label;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string url;
         }
 
         [StructLayout(LayoutKind.Sequential)]
         public struct RichPresence
         {
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string state;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string details;
             public long startTimestamp;
             public long endTimestamp;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string largeImageKey;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string largeImageText;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string smallImageKey;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string smallImageText;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string partyId;
             public int partySize;
             public int partyMax;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string matchSecret;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string joinSecret;
+            [MarshalAs(UnmanagedType.LPUTF8Str)]
             public string spectateSecret;
             public int instance;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2)]
